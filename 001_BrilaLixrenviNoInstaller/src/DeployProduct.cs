@@ -43,6 +43,10 @@ namespace BrilaLix.renviNo.Installer
             }
 
             bwInstallProduct.ReportProgress(35, InstallerStages.CopyingBrilalixEnvironment.ToString());
+            if (!CopyBrilalixFilesAndData())
+            {
+                return (int)ExitCodes.ExitCode.CopyingFilesFailed;
+            }
 
             bwInstallProduct.ReportProgress(50, InstallerStages.ConfiguringBrilalixEnvironment.ToString());
 
