@@ -62,6 +62,11 @@ namespace BrilaLix.renviNo.Tests
         public int Install(string installDir = null, string dataDir = null)
         {
             LayOutInstaller();
+            return Start(installDir, dataDir);
+        }
+
+        public int Start(string installDir = null, string dataDir = null)
+        {
             ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\"",
                 Path.Combine(AppDir, "Installer.exe"), installDir ?? InstallDir, dataDir ?? DataDir));
             start.UseShellExecute = false;
@@ -111,9 +116,10 @@ namespace BrilaLix.renviNo.Tests
         }
 
         /// <summary>
-        /// Writes one DWORD value into a key of the store, as another program would have left it.
+        /// Writes a DWORD (int) or multi-string (string[]) value into the store, as another
+        /// program would have left it.
         /// </summary>
-        public void SetDword(string hive, string keyPath, string name, int data)
+        public void SetValue(string hive, string keyPath, string name, object data)
         {
             string store = hive == "HKCU" ? Path.Combine(Home, ".mono", "registry", "CurrentUser") : Path.Combine(MachineStore, "LocalMachine");
             string dir = KeyDir(store, keyPath);
@@ -121,7 +127,9 @@ namespace BrilaLix.renviNo.Tests
             string file = Path.Combine(dir, "values.xml");
             XDocument doc = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
             doc.Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
-            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "int"), data));
+            string[] strings = data as string[];
+            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", strings != null ? "string-array" : "int"),
+                strings != null ? (object)strings.Select(s => new XElement("string", s)) : data));
             doc.Save(file);
         }
     }

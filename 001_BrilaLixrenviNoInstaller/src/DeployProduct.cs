@@ -103,6 +103,12 @@ namespace BrilaLix.renviNo.Installer
                 return ServiceRes;
             }
 
+            // The user data of the previous install is carried over once the new Android.bstk exists.
+            if (installerProperties.IsUpgradeScenario && !new UpgradeWithLatestBstkFileStructure().HandleUpgrade(installerProperties))
+            {
+                return (int)ExitCodes.ExitCode.UpgradeFailed;
+            }
+
             try
             {
                 if (FixUpOle.FixOle())
@@ -141,6 +147,16 @@ namespace BrilaLix.renviNo.Installer
             BSData bsData = new BSData();
 
             bwInstallProduct.ReportProgress(90, InstallerStages.CreatingBrilalixWindowsEntries.ToString());
+            CreateBrilalixResources createBrilalixResources = new CreateBrilalixResources();
+            if (File.Exists(Path.Combine(installerProperties.InstallDir, "BrilaLix.exe")))
+            {
+                createBrilalixResources.CreateGameManagerShortcutsAndIcons(installerProperties.InstallDir);
+            }
+            else
+            {
+                createBrilalixResources.CreateResources(installerProperties.InstallDir, installerProperties.DataDir);
+            }
+            createBrilalixRegistry.SetApkHandlerOpenWithRegistry();
 
             Logger.Info("Registering ports");
             if (!Utils.ReserveHTTPPorts())

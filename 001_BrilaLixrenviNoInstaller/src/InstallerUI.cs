@@ -387,6 +387,20 @@ namespace BrilaLix.renviNo.Installer
             {
                 Logger.Error("Create Back up for upgrade result is {0}, rolling back changes if any", result);
             }
+
+            if (result != (int)InstallerCodes.Success || CheckForcedRollback())
+            {
+                RollBack rollBack = new RollBack(bwInstallProduct, installerProperties);
+                bool isRolledBack = installerProperties.IsUpgradeScenario ? rollBack.RollBackUpgrade() : rollBack.RollBackFreshInstall();
+                if (result == (int)InstallerCodes.Success)
+                {
+                    result = (int)ExitCodes.ExitCode.ForcedRollback;
+                }
+                if (!isRolledBack)
+                {
+                    result |= MARK_ROLLBACK_FAILURE;
+                }
+            }
         }
 
         private bool CheckForcedRollback()

@@ -73,7 +73,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             try
             {
                 string shortcutFile = Path.Combine(GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY), desktopShortcut);
-                string startMenuDir = Path.Combine(GetFolderPath(CSIDL_COMMON_STARTMENU), @"Programs\" + Strings.EMUALTOR_NAME);
+                string startMenuDir = Path.Combine(GetFolderPath(CSIDL_COMMON_STARTMENU), "Programs", Strings.EMUALTOR_NAME);
                 Logger.Info("Creating start menu shortcut of {0} in {1}", shortcutFile, startMenuDir);
                 Directory.CreateDirectory(startMenuDir);
                 System.IO.File.Copy(shortcutFile, Path.Combine(startMenuDir, Path.GetFileName(shortcutFile)), true);
