@@ -6,7 +6,6 @@ using Xunit;
 
 namespace BrilaLix.renviNo.Tests
 {
-    [Collection("Registry")]
     public class FailureDataTests
     {
         [Fact]

@@ -3,6 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Xunit;
+
+// The tests share this process's registry and the registry manager, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BrilaLix.renviNo.Tests
 {
@@ -29,6 +33,11 @@ namespace BrilaLix.renviNo.Tests
             {
                 Directory.CreateDirectory(dir);
             }
+        }
+
+        public static string NewScratchDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "test-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         private static string FindRepoDir()

@@ -227,7 +227,7 @@ namespace BrilaLix.renviNo.Installer
                         Logger.Info("Making partial upgrade block device 4");
                         // In a partial upgrade, every VM points block device 4 at the same single
                         // Update.vdi file rather than at a file of its own.
-                        string updatefsvdi = Path.Combine(Strings.GetBstAndroidDir("Androi"), "Update.vdi" );
+                        string updatefsvdi = Path.Combine(Strings.GetBstAndroidDir("Android"), "Update.vdi" );
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Name = "sde1";
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Path = updatefsvdi ;
                     }
