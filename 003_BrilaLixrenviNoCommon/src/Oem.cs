@@ -42,103 +42,86 @@ namespace BrilaLix.renviNo.Common
         public string OEM
         {
             get { return mOem; }
-            set { mOem = value; }
         }
 
         public bool IsShowUIDuringInstallationUninstallation
         {
             get { return mIsShowUIDuringInstallationUninstallation; }
-            set { mIsShowUIDuringInstallationUninstallation = value; }
         }
 
         public bool IsCreateControlPanelUninstallEntry
         {
             get { return mIsCreateControlPanelUninstallEntry; }
-            set { mIsCreateControlPanelUninstallEntry = value; }
         }
 
         public bool IsKeepAgentAlive
         {
             get { return mIsKeepAgentAlive; }
-            set { mIsKeepAgentAlive = value; }
         }
 
         public bool IsRunDirectoryPermissionOnBrilaLixFolder
         {
             get { return mIsRunDirectoryPermissionOnBrilaLixFolder; }
-            set { mIsRunDirectoryPermissionOnBrilaLixFolder = value; }
         }
 
         public bool IsRestoreUserInfoFromTemp
         {
             get { return mIsRestoreUserInfoFromTemp; }
-            set { mIsRestoreUserInfoFromTemp = value; }
         }
 
         public bool IsAddMessagingSupport
         {
             get { return mIsAddMessagingSupport; }
-            set { mIsAddMessagingSupport = value; }
         }
 
         public bool IsLookForPartnerFile
         {
             get { return mIsLookForPartnerFile; }
-            set { mIsLookForPartnerFile = value; }
         }
 
         public bool IsTagTextFilePresentForOem
         {
             get { return mIsTagTextFilePresentForOem; }
-            set { mIsTagTextFilePresentForOem = value; }
         }
 
         public string DesktopShortcutFileName
         {
             get { return mDesktopShortcutFileName; }
-            set { mDesktopShortcutFileName = value; }
         }
 
         public BindingList<string> DeleteDesktopShortcutFileNames
         {
             get { return mDeleteDesktopShortcutFileNames; }
-            set { mDeleteDesktopShortcutFileNames = value; }
         }
 
         public string EnginePreference
         {
             get { return mEnginePreference; }
-            set { mEnginePreference = value; }
         }
 
         public string DNSValue
         {
             get { return mDNSValue; }
-            set { mDNSValue = value; }
         }
 
         public string CustomDPI
         {
             get { return mCustomDPI; }
-            set { mCustomDPI = value; }
         }
 
         public ulong AndroidFeatureBits
         {
             get { return mAndroidFeatureBits; }
-            set { mAndroidFeatureBits = value; }
         }
 
         public ulong AppsOEMFeaturesBits
         {
             get { return mAppsOEMFeaturesBits; }
-            set { mAppsOEMFeaturesBits = value; }
         }
 
         public ulong WindowsOEMFeatures
         {
             get { return mWindowsOEMFeatures; }
-            set { mWindowsOEMFeatures = value; }
         }
     }
 }
