@@ -25,8 +25,8 @@ namespace BrilaLix.renviNo.Installer
 
         /// <summary>
         /// Steps that are not required (the OLE fixup and the HD-UnRegRegCom run) only log their
-        /// failures; the registry, symlink, driver, service, port and control panel steps abort the
-        /// run.
+        /// failures; the copy, registry, symlink, driver, service, upgrade, port and control panel
+        /// steps abort the run.
         /// </summary>
         public int StartDeployment()
         {
