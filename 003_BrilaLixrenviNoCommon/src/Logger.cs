@@ -10,12 +10,11 @@ namespace BrilaLix.renviNo.Common
     public static class Logger
     {
         private static readonly object sLock = new object();
-        private static string sLogFilePath = Path.Combine(Path.GetTempPath(), "BrilaLixInstaller.log");
+        private static readonly string sLogFilePath = Path.Combine(Path.GetTempPath(), "BrilaLixInstaller.log");
 
         public static string LogFilePath
         {
             get { return sLogFilePath; }
-            set { sLogFilePath = value; }
         }
 
         public static void Info(string format, params object[] args)

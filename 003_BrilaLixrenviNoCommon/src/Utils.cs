@@ -203,17 +203,17 @@ namespace BrilaLix.renviNo.Common
         /// </summary>
         public static bool UpgradeAndroidUserData(string oldDataFile, string oldSdCardFile, string newDataVdi, string newSdCardVdi, bool isSilent)
         {
-            string converter = Path.Combine(RegistryManager.Instance.InstallDir, Strings.EMUALTOR_NAME + "HD-SparseToVdi.exe");
-            bool isConverted = true;
-            foreach (string[] pair in new string[][] { new string[] { oldDataFile, newDataVdi }, new string[] { oldSdCardFile, newSdCardVdi } })
+            return ConvertSparseImage(oldDataFile, newDataVdi, isSilent) & ConvertSparseImage(oldSdCardFile, newSdCardVdi, isSilent);
+        }
+
+        private static bool ConvertSparseImage(string sparseFile, string vdiFile, bool isSilent)
+        {
+            if (!File.Exists(sparseFile))
             {
-                if (File.Exists(pair[0]))
-                {
-                    string args = string.Format("\"{0}\" \"{1}\"{2}", pair[0], pair[1], isSilent ? " -s" : "");
-                    isConverted &= RunCmd(converter, args) == 0;
-                }
+                return true;
             }
-            return isConverted;
+            string converter = Path.Combine(RegistryManager.Instance.InstallDir, Strings.EMUALTOR_NAME + "HD-SparseToVdi.exe");
+            return RunCmd(converter, string.Format("\"{0}\" \"{1}\"{2}", sparseFile, vdiFile, isSilent ? " -s" : "")) == 0;
         }
     }
 }
