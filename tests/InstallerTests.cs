@@ -189,6 +189,51 @@ namespace BrilaLix.renviNo.Tests
             Assert.False(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(installerProperties));
         }
 
+        private static string Bstk(string disks, params string[] sataPorts)
+        {
+            string devices = "";
+            foreach (string port in sataPorts)
+            {
+                devices += "<AttachedDevice port=\"" + port.Split(':')[0] + "\"><Image uuid=\"" + port.Split(':')[1] + "\"/></AttachedDevice>";
+            }
+            return "<VirtualBox xmlns=\"http://www.innotek.de/VirtualBox-settings\"><Machine uuid=\"{m}\"><MediaRegistry><HardDisks>" + disks +
+                "</HardDisks></MediaRegistry><StorageControllers><StorageController><AttachedDevice port=\"0\"/></StorageController>" +
+                "<StorageController>" + devices + "</StorageController></StorageControllers></Machine></VirtualBox>";
+        }
+
+        [Fact]
+        public void UpgradeReplacesUserDisksByNameAndPortAndFailsWhenAFactoryDiskChildCannotMove()
+        {
+            InstallerProperties installerProperties = Properties(InstallerRun.NewScratchDir(), "Android", "Android_1");
+            installerProperties.BackupDataDir = installerProperties.DataDir + ".old";
+            string oldVm = Path.Combine(installerProperties.BackupDataDir, "Android");
+            Directory.CreateDirectory(Path.Combine(installerProperties.BackupDataDir, "Manager"));
+            Directory.CreateDirectory(Path.Combine(installerProperties.BackupDataDir, "Android_1"));
+            Directory.CreateDirectory(oldVm);
+            Directory.CreateDirectory(Path.Combine(installerProperties.DataDir, "Manager"));
+            Directory.CreateDirectory(Path.Combine(installerProperties.DataDir, "Android"));
+            File.WriteAllText(Path.Combine(installerProperties.BackupDataDir, "Manager", "BstkGlobal.xml"), "<VirtualBox/>");
+            File.WriteAllText(Path.Combine(installerProperties.DataDir, "Android", "Android.bstk"), Bstk(
+                "<HardDisk uuid=\"{n1}\" location=\"Data.vdi\"/><HardDisk uuid=\"{r}\" location=\"Root.vdi\"/><HardDisk uuid=\"{n2}\" location=\"SDCard.vdi\"/>",
+                "0:{r}", "1:{n1}", "3:{p}", "2:{n2}"));
+            string oldBstk = Bstk("<HardDisk uuid=\"{o1}\" location=\"Data.vdi\"/><HardDisk uuid=\"{o2}\" location=\"SDCard.vdi\"/>", "1:{o1}", "2:{o2}");
+            File.WriteAllText(Path.Combine(oldVm, "Android.bstk"), oldBstk);
+            File.WriteAllText(Path.Combine(installerProperties.BackupDataDir, "Android_1", "Android.bstk"), oldBstk);
+            RegistryManager.Instance.VmList = installerProperties.VmList;
+            UpgradeWithLatestBstkFileStructure upgrade = new UpgradeWithLatestBstkFileStructure();
+
+            Assert.True(upgrade.HandleUpgrade(installerProperties));
+            InstallerUtils.VirtualBox bstk = upgrade.GetVirtualBoxSerialisedObejct(Path.Combine(installerProperties.DataDir, "Android", "Android.bstk"));
+            Assert.Equal(new[] { "{o1}", "{r}", "{o2}" }, bstk.Machine.MediaRegistry.HardDisks.HardDisk.ConvertAll(d => d.Uuid));
+            Assert.Equal(new[] { "0", "1", "3", "2" }, bstk.Machine.StorageControllers.StorageController[1].AttachedDevice.ConvertAll(d => d.Port));
+            Assert.Contains("{o1}", bstk.Machine.StorageControllers.StorageController[1].AttachedDevice[1].Any[0].OuterXml);
+            Assert.True(File.Exists(Path.Combine(installerProperties.DataDir, "Android_1", "Android_1.bstk")));
+
+            File.WriteAllText(Path.Combine(oldVm, "Android.bstk"), Bstk("<HardDisk uuid=\"{o1}\" location=\"Data.vdi\"><HardDisk uuid=\"{f}\" location=\"Data_fd.vdi\">" +
+                "<HardDisk uuid=\"{s}\" location=\"Snapshots\\{s}.vdi\"/></HardDisk></HardDisk>", "1:{o1}"));
+            Assert.False(upgrade.HandleUpgrade(installerProperties));
+        }
+
         [Fact]
         public void UpgradeRollbackLeavesTheBackupFoldersWhenTheRegistryCannotBeRestored()
         {

@@ -178,7 +178,7 @@ namespace BrilaLix.renviNo.Installer
 
                 if (!string.IsNullOrEmpty(Oem.Instance.CustomDPI))
                 {
-                    bootParameters = String.Format("{0} DPI={1}", bootParameters, mDefaultDPI);
+                    bootParameters = String.Format("{0} DPI={1}", bootParameters, Oem.Instance.CustomDPI);
                 }
 
                 bootParameters = String.Format("{0} GlTransport=3", bootParameters);

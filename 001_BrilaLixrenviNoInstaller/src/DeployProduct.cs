@@ -91,7 +91,7 @@ namespace BrilaLix.renviNo.Installer
             int SetupHDPlusDriverFilesRes = SetupHDPlusDriverFiles();
             if (SetupHDPlusDriverFilesRes != 0)
             {
-                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code", SetupHDPlusDriverFilesRes);
+                Logger.Info("SetupHDPlusDriverFiles failed, returning with error code {0}", SetupHDPlusDriverFilesRes);
                 return SetupHDPlusDriverFilesRes;
             }
 
@@ -124,16 +124,18 @@ namespace BrilaLix.renviNo.Installer
             try
             {
                 Logger.Info("starting process unregregcom");
-                Process p = new Process();
-                p.StartInfo.FileName = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-UnRegRegCom.exe");
-                p.StartInfo.UseShellExecute = false;
-                p.StartInfo.CreateNoWindow = true;
-                p.Start();
-                // Blocks until the helper exits; its exit code is only logged and never fails the
-                // install.
-                p.WaitForExit();
-                int exitCode = p.ExitCode;
-                Logger.Info("exit code : " + exitCode);
+                using (Process p = new Process())
+                {
+                    p.StartInfo.FileName = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-UnRegRegCom.exe");
+                    p.StartInfo.UseShellExecute = false;
+                    p.StartInfo.CreateNoWindow = true;
+                    p.Start();
+                    // Blocks until the helper exits; its exit code is only logged and never fails the
+                    // install.
+                    p.WaitForExit();
+                    int exitCode = p.ExitCode;
+                    Logger.Info("exit code : " + exitCode);
+                }
             }
             catch (Exception ex)
             {
@@ -287,7 +289,7 @@ namespace BrilaLix.renviNo.Installer
                     }
                     catch (Exception ex1)
                     {
-                        Logger.Info("Exception in file copy: ", ex1.ToString());
+                        Logger.Info("Exception in file copy: {0}", ex1.ToString());
                         return (int)ExitCodes.ExitCode.HDPlusPreReqCopyFailed;
                     }
                 }

@@ -233,10 +233,9 @@ namespace BrilaLix.renviNo.Installer
                 {
                     for (int j = 0; j < lHardDisksOld.Count; j++)
                     {
-                        if (lHardDisksOld[j].Location == "Data.vdi" || lHardDisksOld[j].Location == "SDCard.vdi")
+                        if (lHardDisksOld[j].Location == lHardDisksNew[i].Location)
                         {
-                            lHardDisksNew.RemoveAt(i);
-                            lHardDisksNew.Add(lHardDisksOld[j]);
+                            lHardDisksNew[i] = lHardDisksOld[j];
                         }
                     }
                 }
@@ -256,10 +255,9 @@ namespace BrilaLix.renviNo.Installer
                     List<AttachedDevice> lOldAttachedDevices = lStorageControllersOld[1].AttachedDevice;
                     for (int j = 0; j < lOldAttachedDevices.Count; j++)
                     {
-                        if (lOldAttachedDevices[j].Port == "1" || lOldAttachedDevices[j].Port == "2")
+                        if (lOldAttachedDevices[j].Port == lAttachedDevicesNew[i].Port)
                         {
-                            lAttachedDevicesNew.RemoveAt(i);
-                            lAttachedDevicesNew.Add(lOldAttachedDevices[j]);
+                            lAttachedDevicesNew[i] = lOldAttachedDevices[j];
                         }
                     }
                 }
@@ -277,11 +275,16 @@ namespace BrilaLix.renviNo.Installer
                 Directory.CreateDirectory(newvmPath);
             }
             // An existing instance bstk in the new install is kept. Only a missing one is copied
-            // from the backup, and the upgrade fails if the backup has none.
+            // from the backup, under the VM's own name or else the shared Android.bstk name, and
+            // the upgrade fails if the backup has neither.
             string bstkNewFile = Path.Combine(newvmPath, vm + ".bstk");
             if (!File.Exists(bstkNewFile))
             {
                 string bstkOldFile = Path.Combine(oldvmPath, vm + ".bstk");
+                if (!File.Exists(bstkOldFile))
+                {
+                    bstkOldFile = Path.Combine(oldvmPath, "Android.bstk");
+                }
                 if (!File.Exists(bstkOldFile))
                 {
                     throw new Exception("original bstk file not exist " + bstkOldFile);
@@ -436,8 +439,9 @@ namespace BrilaLix.renviNo.Installer
 
         private void ChangeFileName(ref HardDisk hardDisk)
         {
-            // Move errors are logged and swallowed. On failure, Location is left unchanged because
-            // it is only assigned after File.Move returns.
+            // Move errors are logged and thrown on, so the upgrade fails rather than keep an entry
+            // whose file is deleted with the Snapshots folder. Location is only assigned after
+            // File.Move returns.
             try
             {
                 string vmPath, newfileName;
@@ -448,6 +452,7 @@ namespace BrilaLix.renviNo.Installer
             catch (Exception exception)
             {
                 Logger.Error("Error in changing name " + exception.ToString());
+                throw;
             }
         }
         private void GetNewFileName(HardDisk hardDisk, out string vmPath, out string newfileName)
@@ -654,11 +659,13 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
             }
 
-            var fileStream = File.OpenRead(filePath);
-            var serializer = new XmlSerializer(typeof(InstallerUtils.VirtualBox));
-            var vBoxConfigNew = (InstallerUtils.VirtualBox)serializer.Deserialize(fileStream);
-            fileStream.Close();
-            return vBoxConfigNew;
+            using (var fileStream = File.OpenRead(filePath))
+            {
+                var serializer = new XmlSerializer(typeof(InstallerUtils.VirtualBox));
+                var vBoxConfigNew = (InstallerUtils.VirtualBox)serializer.Deserialize(fileStream);
+                fileStream.Close();
+                return vBoxConfigNew;
+            }
         }
 
         public VirtualBox GetVBoxManagerSerializedObject(string filePath)
@@ -671,11 +678,13 @@ namespace BrilaLix.renviNo.Installer
             {
                 Logger.Error("Failed to save file in unicode encoding... Err : " + ex.ToString());
             }
-            var fileStream = File.OpenRead(filePath);
-            var serializer = new XmlSerializer(typeof(VirtualBox));
-            var vmManagerXmlConfig = (VirtualBox)serializer.Deserialize(fileStream);
-            fileStream.Close();
-            return vmManagerXmlConfig;
+            using (var fileStream = File.OpenRead(filePath))
+            {
+                var serializer = new XmlSerializer(typeof(VirtualBox));
+                var vmManagerXmlConfig = (VirtualBox)serializer.Deserialize(fileStream);
+                fileStream.Close();
+                return vmManagerXmlConfig;
+            }
         }
         public void WriteStreamToFile(string newAndroidBstkFile, InstallerUtils.VirtualBox vBoxConfigNew)
         {
