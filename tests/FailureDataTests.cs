@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.InstallerUtils;
 using Xunit;
@@ -22,21 +23,25 @@ namespace BrilaLix.renviNo.Tests
             InstallerProperties installerProperties = new InstallerProperties();
             installerProperties.LogFilePath = Path.Combine(run.Temp, "BrilaLixInstaller.log");
 
+            File.Delete(Path.Combine(Path.GetTempPath(), "InstallFailData.zip"));
             string zipPath = InstallationalStats.CollectGuestAndHostInfo(installerProperties, "error", false);
 
-            string dir = Path.Combine(Path.GetTempPath(), "InstallFailData");
-            Assert.Equal(dir + ".zip", zipPath);
-            Assert.Contains("BstkDrv.sys", File.ReadAllText(Path.Combine(dir, "InstallDirList_error.txt")));
-            string dataList = File.ReadAllText(Path.Combine(dir, "DataDirList_error.txt"));
-            Assert.Contains("Android.bstk", dataList);
-            Assert.Contains("BstkGlobal.xml", dataList);
-            Assert.Contains("Android.bstk", File.ReadAllText(Path.Combine(dir, "OldDataDirList_error.txt")));
-            Assert.Contains("\"DataDir\"=\"" + run.DataDir + "\\\\\"", File.ReadAllText(Path.Combine(dir, "HKLMBrilaLix_error.txt")));
-            Assert.Contains("<Machine", File.ReadAllText(Path.Combine(dir, "Android_error.bstk")));
-            Assert.Contains("<Machine", File.ReadAllText(Path.Combine(dir, "OldAndroid_error.bstk")));
-            Assert.True(File.Exists(Path.Combine(dir, "Manager_error", "BstkGlobal.xml")));
-            Assert.True(File.Exists(Path.Combine(dir, "OldManager_error", "BstkGlobal.xml")));
-            Assert.Contains("Installation successfully completed", File.ReadAllText(Path.Combine(dir, "engineinstaller.log")));
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "InstallFailData.zip"), zipPath);
+            using (ZipArchive zip = ZipFile.OpenRead(zipPath))
+            {
+                Func<string, string> entry = name => new StreamReader(zip.GetEntry(name).Open()).ReadToEnd();
+                Assert.Contains("BstkDrv.sys", entry("InstallDirList_error.txt"));
+                string dataList = entry("DataDirList_error.txt");
+                Assert.Contains("Android.bstk", dataList);
+                Assert.Contains("BstkGlobal.xml", dataList);
+                Assert.Contains("Android.bstk", entry("OldDataDirList_error.txt"));
+                Assert.Contains("\"DataDir\"=\"" + run.DataDir + "\\\\\"", entry("HKLMBrilaLix_error.txt"));
+                Assert.Contains("<Machine", entry("Android_error.bstk"));
+                Assert.Contains("<Machine", entry("OldAndroid_error.bstk"));
+                Assert.NotNull(zip.GetEntry("Manager_error/BstkGlobal.xml"));
+                Assert.NotNull(zip.GetEntry("OldManager_error/BstkGlobal.xml"));
+                Assert.Contains("Installation successfully completed", entry("engineinstaller.log"));
+            }
         }
     }
 }

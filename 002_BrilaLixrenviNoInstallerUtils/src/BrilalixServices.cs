@@ -51,8 +51,10 @@ namespace BrilaLix.renviNo.InstallerUtils
                 string serviceKeyPath = Path.Combine(serviceKey, serviceName);
                 // OpenSubKey returns null for a missing service. The cast then throws, and the
                 // catch turns this into a null return.
-                RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath);
-                return (string)regKesy.GetValue("ImagePath");
+                using (RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
+                {
+                    return (string)regKesy.GetValue("ImagePath");
+                }
             }
             catch (Exception e)
             {
@@ -199,7 +201,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             // Only the user folder placeholder is filled in, with a trailing backslash so template
             // text can add file names directly after it. The template is read and written in the
             // same Manager folder.
-            output = output.Replace("@@USER_DEFINED_DIR@@", dataDir + "\\");
+            output = output.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
 
             try
             {
@@ -482,29 +484,31 @@ namespace BrilaLix.renviNo.InstallerUtils
             // Status throws if the service does not exist. That exception is outside the try
             // block, so it reaches the caller. StopAndUninstallService catches it and skips the
             // uninstall.
-            ServiceController ctrl = new ServiceController(serviceName);
-            // A service that is stopping is not stopped again. The code only waits for it to
-            // finish. WaitForStatus has no timeout here, so a service stuck in StopPending blocks
-            // this call.
-            if (ctrl.Status == ServiceControllerStatus.Stopped || ctrl.Status == ServiceControllerStatus.StopPending)
+            using (ServiceController ctrl = new ServiceController(serviceName))
             {
-                ctrl.WaitForStatus(ServiceControllerStatus.Stopped);
-                Logger.Info("Service {0} already stopped", serviceName);
-                Logger.Info("StopService end");
-                return;
-            }
-            try
-            {
-                Logger.Info("Service is running , stoping the service {0} now", serviceName);
-                ctrl.Stop();
-                ctrl.WaitForStatus(ServiceControllerStatus.Stopped);
-                Logger.Info("Service stopped successfully");
-                Logger.Info("StopService end");
-            }
-            catch (Exception e)
-            {
-                Logger.Error("got exception when stopping service {0} err:{1}", serviceName, e.ToString());
-                Logger.Info("StopService end");
+                // A service that is stopping is not stopped again. The code only waits for it to
+                // finish, for a minute at most: a service stuck in StopPending makes WaitForStatus
+                // throw, which reaches the caller as above.
+                if (ctrl.Status == ServiceControllerStatus.Stopped || ctrl.Status == ServiceControllerStatus.StopPending)
+                {
+                    ctrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+                    Logger.Info("Service {0} already stopped", serviceName);
+                    Logger.Info("StopService end");
+                    return;
+                }
+                try
+                {
+                    Logger.Info("Service is running , stoping the service {0} now", serviceName);
+                    ctrl.Stop();
+                    ctrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+                    Logger.Info("Service stopped successfully");
+                    Logger.Info("StopService end");
+                }
+                catch (Exception e)
+                {
+                    Logger.Error("got exception when stopping service {0} err:{1}", serviceName, e.ToString());
+                    Logger.Info("StopService end");
+                }
             }
         }
 
@@ -539,17 +543,19 @@ namespace BrilaLix.renviNo.InstallerUtils
                 string serviceKey = "system\\CurrentControlSet\\services";
                 string serviceKeyPath = Path.Combine(serviceKey, serviceName);
                 // A missing key means the service is fully gone, which returns false.
-                RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath);
-                if (regKesy != null)
+                using (RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
                 {
-                    // DeleteFlag is 1 when the service is marked for deletion and will only go
-                    // away once it is released or the machine restarts. A missing value defaults
-                    // to 0.
-                    int value = (int)regKesy.GetValue("DeleteFlag", 0);
-                    if (value == 1)
+                    if (regKesy != null)
                     {
-                        Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
-                        return true;
+                        // DeleteFlag is 1 when the service is marked for deletion and will only go
+                        // away once it is released or the machine restarts. A missing value defaults
+                        // to 0.
+                        int value = (int)regKesy.GetValue("DeleteFlag", 0);
+                        if (value == 1)
+                        {
+                            Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
+                            return true;
+                        }
                     }
                 }
             }

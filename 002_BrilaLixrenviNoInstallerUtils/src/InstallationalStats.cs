@@ -47,9 +47,10 @@ namespace BrilaLix.renviNo.InstallerUtils
 
         /// <summary>
         /// Gathers registry exports, directory listings, bstk files, manager data and logs into
-        /// %TEMP%\InstallFailData. On success it returns the .zip path; nothing here creates that
-        /// zip. If the folder cannot be prepared, it returns the folder path instead. Each step
-        /// runs in its own try, so one failed step does not stop the rest.
+        /// %TEMP%\InstallFailData, then packs that folder into %TEMP%\InstallFailData.zip with the
+        /// HD-zip.exe beside the program, and returns the .zip path. If the folder cannot be
+        /// prepared, it returns the folder path instead. Each step runs in its own try, so one
+        /// failed step does not stop the rest.
         /// </summary>
         public static string CollectGuestAndHostInfo(InstallerProperties installerProperties, string tag, bool uploadZip)
         {
@@ -350,7 +351,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 }
             }
 
-
+            CreateZip(binDir, zipDir, zipPath);
             Logger.Info("CreateZipFile end for tag : " + tag);
             return zipPath;
         }

@@ -16,7 +16,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private const string ServicesKeyPath = @"SYSTEM\CurrentControlSet\Services";
         private readonly string mServiceName;
@@ -77,12 +77,24 @@ namespace System.ServiceProcess
             }
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            DateTime end = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow >= end)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
                 Thread.Sleep(250);
             }
+        }
+
+        /// <summary>
+        /// Nothing to release: this stand-in holds no service manager handle.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
