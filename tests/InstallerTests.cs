@@ -152,7 +152,7 @@ namespace BrilaLix.renviNo.Tests
 
             Assert.Equal("first", File.ReadAllText(Path.Combine(vmDir, "Data_0.vdi")));
             Assert.Equal("second", File.ReadAllText(Path.Combine(vmDir, "Data_0_1.vdi")));
-            InstallerUtils.VirtualBox bstk = upgrade.GetVirtualBoxSerialisedObejct(Path.Combine(vmDir, "Android.bstk"));
+            InstallerUtils.VirtualBox bstk = upgrade.GetVirtualBoxSerialisedObject(Path.Combine(vmDir, "Android.bstk"));
             HardDisk snapshot = bstk.Machine.MediaRegistry.HardDisks.HardDisk[0].HardDisk1[0];
             Assert.Equal(Path.Combine(vmDir, "Data_0.vdi"), snapshot.Location);
             Assert.Equal(Path.Combine(vmDir, "Data_0_1.vdi"), snapshot.HardDisk1[0].Location);
@@ -223,7 +223,7 @@ namespace BrilaLix.renviNo.Tests
             UpgradeWithLatestBstkFileStructure upgrade = new UpgradeWithLatestBstkFileStructure();
 
             Assert.True(upgrade.HandleUpgrade(installerProperties));
-            InstallerUtils.VirtualBox bstk = upgrade.GetVirtualBoxSerialisedObejct(Path.Combine(installerProperties.DataDir, "Android", "Android.bstk"));
+            InstallerUtils.VirtualBox bstk = upgrade.GetVirtualBoxSerialisedObject(Path.Combine(installerProperties.DataDir, "Android", "Android.bstk"));
             Assert.Equal(new[] { "{o1}", "{r}", "{o2}" }, bstk.Machine.MediaRegistry.HardDisks.HardDisk.ConvertAll(d => d.Uuid));
             Assert.Equal(new[] { "0", "1", "3", "2" }, bstk.Machine.StorageControllers.StorageController[1].AttachedDevice.ConvertAll(d => d.Port));
             Assert.Contains("{o1}", bstk.Machine.StorageControllers.StorageController[1].AttachedDevice[1].Any[0].OuterXml);

@@ -13,7 +13,7 @@ namespace BrilaLix.renviNo.Common
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramFiles");
         }
 
-        public static string getProgamDataDir()
+        public static string getProgramDataDir()
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProgramData");
         }

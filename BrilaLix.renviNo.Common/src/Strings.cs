@@ -7,7 +7,7 @@ namespace BrilaLix.renviNo.Common
     /// </summary>
     public static class Strings
     {
-        public const string EMUALTOR_NAME = "BrilaLix";
+        public const string EMULATOR_NAME = "BrilaLix";
 
         public const string BstHDPlusDrvName = "BrilaLixDrv";
         public const string BstHDPlusDrvDisplayName = "BrilaLix Hypervisor Driver";
@@ -32,12 +32,12 @@ namespace BrilaLix.renviNo.Common
 
         public static string GetHDPlusAndroidServiceName(string vmName)
         {
-            return EMUALTOR_NAME + "PlusSvc_" + vmName;
+            return EMULATOR_NAME + "PlusSvc_" + vmName;
         }
 
         public static string GetAndroidPlusServiceDisplayName(string vmName)
         {
-            return EMUALTOR_NAME + " Plus Service " + vmName;
+            return EMULATOR_NAME + " Plus Service " + vmName;
         }
     }
 }

@@ -189,7 +189,7 @@ namespace BrilaLix.renviNo.Common
         /// </summary>
         public static void DeregisterComComponents(string installDir)
         {
-            string comServer = Path.Combine(installDir, Strings.EMUALTOR_NAME + "BstkSVC.exe");
+            string comServer = Path.Combine(installDir, Strings.EMULATOR_NAME + "BstkSVC.exe");
             Logger.Info("Deregistering com components of " + comServer);
             if (File.Exists(comServer))
             {
@@ -212,7 +212,7 @@ namespace BrilaLix.renviNo.Common
             {
                 return true;
             }
-            string converter = Path.Combine(RegistryManager.Instance.InstallDir, Strings.EMUALTOR_NAME + "HD-SparseToVdi.exe");
+            string converter = Path.Combine(RegistryManager.Instance.InstallDir, Strings.EMULATOR_NAME + "HD-SparseToVdi.exe");
             return RunCmd(converter, string.Format("\"{0}\" \"{1}\"{2}", sparseFile, vdiFile, isSilent ? " -s" : "")) == 0;
         }
     }

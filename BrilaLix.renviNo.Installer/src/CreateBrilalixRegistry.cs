@@ -286,11 +286,11 @@ namespace BrilaLix.renviNo.Installer
                     RegistryManager.Instance.mVmKeys[vmName].TriggerMemoryTrimThreshold = 700;// mb
                     RegistryManager.Instance.mVmKeys[vmName].TriggerMemoryTrimTimerInterval = 60000;// 60 seconds
 
-                    int Screenheight, Screenwidth, resolutionScrWidth, resoulutionScrHieght;
-                    Screenwidth = Screenheight = resolutionScrWidth = resoulutionScrHieght = 0;
+                    int screenHeight, screenWidth, resolutionScrWidth, resolutionScrHeight;
+                    screenWidth = screenHeight = resolutionScrWidth = resolutionScrHeight = 0;
                     // The resolution read here is not used by the lines that follow. The window
                     // and guest size always come from the defaults of 540x960.
-                    InstallerUtils.InstallerUtils.GetScreenResolution(out Screenwidth, out Screenheight, out resolutionScrWidth, out resoulutionScrHieght);
+                    InstallerUtils.InstallerUtils.GetScreenResolution(out screenWidth, out screenHeight, out resolutionScrWidth, out resolutionScrHeight);
                     RegistryManager.Instance.mVmKeys[vmName].Depth = 16;
                     RegistryManager.Instance.mVmKeys[vmName].HideBootProgress = 1;
                     RegistryManager.Instance.mVmKeys[vmName].WindowWidth = mDefaultWidth;
@@ -372,9 +372,9 @@ namespace BrilaLix.renviNo.Installer
                 // comma-separated list of global event names. %NUM% takes the backlog index, which
                 // goes up to the backlog count of 5.
                 RegistryManager.Instance.LogRotatorRules = new string[]{
-                                "Core.log|Core-%NUM%.log|EVENT:Global\\"+ Strings.EMUALTOR_NAME + "_Core_Service_LogRotate_Event",
-                                Strings.EMUALTOR_NAME+".log|"+ Strings.EMUALTOR_NAME + "-%NUM%.log|EVENT:Global\\"+ Strings.EMUALTOR_NAME + "_LogRotate_Frontend,Global\\"+ Strings.EMUALTOR_NAME + "_LogRotate_Agent",
-                                Strings.EMUALTOR_NAME+".log|"+ Strings.EMUALTOR_NAME + "-%NUM%.log|EVENT:Global\\"+ Strings.EMUALTOR_NAME + "_LogRotate_Updater" };
+                                "Core.log|Core-%NUM%.log|EVENT:Global\\"+ Strings.EMULATOR_NAME + "_Core_Service_LogRotate_Event",
+                                Strings.EMULATOR_NAME+".log|"+ Strings.EMULATOR_NAME + "-%NUM%.log|EVENT:Global\\"+ Strings.EMULATOR_NAME + "_LogRotate_Frontend,Global\\"+ Strings.EMULATOR_NAME + "_LogRotate_Agent",
+                                Strings.EMULATOR_NAME+".log|"+ Strings.EMULATOR_NAME + "-%NUM%.log|EVENT:Global\\"+ Strings.EMULATOR_NAME + "_LogRotate_Updater" };
                 RegistryManager.Instance.LogRotatorInterval = 1; //Hours
 
                 if (Features.IsFeatureEnabled(536870912ul))
@@ -417,12 +417,12 @@ namespace BrilaLix.renviNo.Installer
             try
             {
                 string subkey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-                string appName = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-Agent.exe");
+                string appName = Path.Combine(installerProperties.InstallDir, Strings.EMULATOR_NAME + "HD-Agent.exe");
                 RegistryKey regKey ;
                 // CreateSubKey opens the Run key if it already exists. The value name is fixed, so
                 // running this again overwrites the earlier entry instead of adding a second one.
                 regKey = Registry.CurrentUser.CreateSubKey(subkey) ;
-               regKey.SetValue(Strings.EMUALTOR_NAME + " Agent", appName);
+               regKey.SetValue(Strings.EMULATOR_NAME + " Agent", appName);
                regKey.Close();
             }
             catch (Exception ee)
@@ -441,7 +441,7 @@ namespace BrilaLix.renviNo.Installer
             // The file association is built under HKEY_CLASSES_ROOT as ProgID, DefaultIcon and
             // shell\open\command. Writing to it needs rights that allow writing there, and
             // exceptions from this method are not caught.
-            string subkey = Strings.EMUALTOR_NAME + ".Apk";
+            string subkey = Strings.EMULATOR_NAME + ".Apk";
             using (RegistryKey regKey = Registry.ClassesRoot.CreateSubKey(subkey))
             {
                 regKey.SetValue("", "norrivex Apk");
@@ -468,7 +468,7 @@ namespace BrilaLix.renviNo.Installer
             string shellopencommand = subkey + "\\Shell\\open\\command";
             using (RegistryKey regKeyShellOpenCommand = Registry.ClassesRoot.CreateSubKey(shellopencommand))
             {
-                string appfilepath = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-ApkHandler.exe");
+                string appfilepath = Path.Combine(installerProperties.InstallDir, Strings.EMULATOR_NAME + "HD-ApkHandler.exe");
                 // The %1 placeholder is quoted so that APK paths with spaces reach the handler as
                 // a single argument.
                 string parameters = string.Format("{0} \"%1\"", appfilepath);
@@ -489,13 +489,13 @@ namespace BrilaLix.renviNo.Installer
                 string[] lines = System.IO.File.ReadAllLines(backupFile);
                 try
                 {
-                    foreach (string lne in lines)
+                    foreach (string line in lines)
                     {
                         // Each line has the form "key value" with one space between them. A value
                         // that contains spaces keeps only its first word. A line without a space
                         // throws, which stops the loop and leaves the backup file in place, but
                         // values from earlier lines are already applied.
-                        string[] pairs = lne.Split(' ');
+                        string[] pairs = line.Split(' ');
                         string key = pairs[0];
                         string value = pairs[1];
                         switch (key)

@@ -27,7 +27,7 @@ namespace BrilaLix.renviNo.Installer
 
                 // The start-menu shortcut is only created when the desktop shortcut was created
                 // successfully.
-                if (InstallerUtils.InstallerUtils.CreateShorcut(shortcutTarget, shortcutFile, iconLocation))
+                if (InstallerUtils.InstallerUtils.CreateShortcut(shortcutTarget, shortcutFile, iconLocation))
                 {
                     InstallerUtils.InstallerUtils.CreateStartMenuShortcut(shortcutFile);
                 }
@@ -83,9 +83,9 @@ namespace BrilaLix.renviNo.Installer
                 string publicDesktopDir = InstallerUtils.InstallerUtils.GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY);
                 String shortcutFile = Path.Combine(publicDesktopDir, desktopShortcutFileName);                
                 String IconLocation = installDir + "\\ProductLogo.ico";
-                string startLauncherFile = Path.Combine(installDir, Strings.EMUALTOR_NAME + "HD-RunApp.exe");
+                string startLauncherFile = Path.Combine(installDir, Strings.EMULATOR_NAME + "HD-RunApp.exe");
 
-                if (InstallerUtils.InstallerUtils.CreateShorcut(startLauncherFile, shortcutFile, IconLocation))
+                if (InstallerUtils.InstallerUtils.CreateShortcut(startLauncherFile, shortcutFile, IconLocation))
                 {
                    
                         Logger.Info("the desktop shortcut created successfully, Now trying to create the start menu shortcut");

@@ -85,7 +85,7 @@ namespace BrilaLix.renviNo.Installer
             // rule under the same name.
             InstallerUtils.InstallerUtils.RemoveFirewallRule(Strings.BrilalixServiceString);
             InstallerUtils.InstallerUtils.AddFirewallRuleForPlusService(Strings.BrilalixServiceString,
-                Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-Player.exe"));
+                Path.Combine(installerProperties.InstallDir, Strings.EMULATOR_NAME + "HD-Player.exe"));
 
             // Driver files must be in the install folder before the services are installed below.
             int SetupHDPlusDriverFilesRes = SetupHDPlusDriverFiles();
@@ -126,7 +126,7 @@ namespace BrilaLix.renviNo.Installer
                 Logger.Info("starting process unregregcom");
                 using (Process p = new Process())
                 {
-                    p.StartInfo.FileName = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-UnRegRegCom.exe");
+                    p.StartInfo.FileName = Path.Combine(installerProperties.InstallDir, Strings.EMULATOR_NAME + "HD-UnRegRegCom.exe");
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.CreateNoWindow = true;
                     p.Start();
@@ -269,7 +269,7 @@ namespace BrilaLix.renviNo.Installer
 
                 else if (fileName.Contains("BstkSVC.exe"))
                 {
-                    fileName = Common.Strings.EMUALTOR_NAME + "BstkSVC.exe";
+                    fileName = Common.Strings.EMULATOR_NAME + "BstkSVC.exe";
                 }
 
                 try
@@ -307,7 +307,7 @@ namespace BrilaLix.renviNo.Installer
             {
                 Logger.Info("Assigning BrilaLix Environment");
                 string filesPath = Configs.getProgramDir();
-                string dataPath = Configs.getProgamDataDir();
+                string dataPath = Configs.getProgramDataDir();
 
                 Logger.Info("the value of filespath is -->{0} and dataPath is -->{1}", filesPath, dataPath);
 

@@ -258,7 +258,7 @@ namespace BrilaLix.renviNo.Installer
 
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
-                    HideInstallaterForm();
+                    HideInstallerForm();
                     System.Windows.Forms.MessageBox.Show("Failed to install BrilaLix. error: " + e.Error.ToString());
                 }
                 Environment.Exit(-23);
@@ -295,7 +295,7 @@ namespace BrilaLix.renviNo.Installer
             }
         }
 
-        public static void HideInstallaterForm()
+        public static void HideInstallerForm()
         {
             Logger.Info("HideInstallationForm start");
             if (sInstallerLock != null)
@@ -553,8 +553,8 @@ namespace BrilaLix.renviNo.Installer
             // The running product and its services are stopped before any deletion, so files under
             // InstallDir and DataDir are no longer in use.
             InstallerUtils.InstallerUtils.QuitBrilalixHard();
-            BrilalixServices BrilaLixServices = new BrilalixServices(installerProperties);
-            BrilaLixServices.UninstallBrilalixServices();
+            BrilalixServices brilalixServices = new BrilalixServices(installerProperties);
+            brilalixServices.UninstallBrilalixServices();
             try
             {
                 Utils.DeregisterComComponents(installerProperties.InstallDir);

@@ -21,7 +21,7 @@ namespace BrilaLix.renviNo.Installer
             InstallerProperties installerProperties = new InstallerProperties();
             installerProperties.InstallDir = args.Length > 0 ? args[0] : null;
             installerProperties.DataDir = args.Length > 1 ? args[1] : null;
-            installerProperties.Title = Strings.EMUALTOR_NAME;
+            installerProperties.Title = Strings.EMULATOR_NAME;
             installerProperties.LogFilePath = Logger.LogFilePath;
             Logger.Info("Installer started with install dir {0} and data dir {1}", installerProperties.InstallDir, installerProperties.DataDir);
 
@@ -34,7 +34,7 @@ namespace BrilaLix.renviNo.Installer
             }
 
             bool isOnlyInstaller;
-            InstallerUi.sInstallerLock = new Mutex(true, Strings.EMUALTOR_NAME + "-Installer", out isOnlyInstaller);
+            InstallerUi.sInstallerLock = new Mutex(true, Strings.EMULATOR_NAME + "-Installer", out isOnlyInstaller);
             if (!isOnlyInstaller)
             {
                 Logger.Error("Another installer is running");

@@ -167,10 +167,10 @@ namespace BrilaLix.renviNo.Installer
             string newdataVdi = Path.Combine(newvmDir, "Data.vdi");
             string newSdCardVdi = Path.Combine(newvmDir, "SDCard.vdi");
             string oldSparseFsDataFile = Path.Combine(vmdir, "Data.sparsefs");
-            string oldSparceFsSdFile = Path.Combine(vmdir, "SDCard.sparsefs");
+            string oldSparseFsSdFile = Path.Combine(vmdir, "SDCard.sparsefs");
             // The final false argument is passed through to Utils.UpgradeAndroidUserData. A false
             // result becomes an exception, so the caller sees the conversion fail.
-            if (!Utils.UpgradeAndroidUserData(oldSparseFsDataFile, oldSparceFsSdFile, newdataVdi, newSdCardVdi, false))
+            if (!Utils.UpgradeAndroidUserData(oldSparseFsDataFile, oldSparseFsSdFile, newdataVdi, newSdCardVdi, false))
             {
                 Logger.Error("Error in converting sparsefs to vdi");
                 throw new Exception("could not convert sparsefs to vdi");
@@ -220,8 +220,8 @@ namespace BrilaLix.renviNo.Installer
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk");
             string oldAndroidBstkFile = Path.Combine(oldVmPath, "Android.bstk");
 
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
-            InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newAndroidBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObject(oldAndroidBstkFile);
 
             List<HardDisk> lHardDisksNew = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
             List<HardDisk> lHardDisksOld = vBoxConfigOld.Machine.MediaRegistry.HardDisks.HardDisk;
@@ -321,8 +321,8 @@ namespace BrilaLix.renviNo.Installer
         {
             string newAndroidBstkFile2 = Path.Combine(newDataDir, Path.Combine(vm, vm + ".bstk"));
             string newAndroidBstkFile = Path.Combine(newDataDir, Path.Combine("Android", "Android.bstk"));
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
-            InstallerUtils.VirtualBox vBoxConfigNew2 = GetVirtualBoxSerialisedObejct(newAndroidBstkFile2);
+            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newAndroidBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigNew2 = GetVirtualBoxSerialisedObject(newAndroidBstkFile2);
             List<HardDisk> lHardDisksNew = vBoxConfigNew2.Machine.MediaRegistry.HardDisks.HardDisk;
             // The instance's own media registry is emptied. Its disk attachments below are taken
             // from the default VM's bstk.
@@ -367,7 +367,7 @@ namespace BrilaLix.renviNo.Installer
         {
             Logger.Info("In MakingNewBstkTreeStructure");
             string newBstkFileName = Path.Combine(newDir, vmName + ".bstk");
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(newBstkFileName);
+            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newBstkFileName);
 
             List<HardDisk> lHardDisksNew = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < lHardDisksNew.Count; i++)
@@ -485,7 +485,7 @@ namespace BrilaLix.renviNo.Installer
         {
             Logger.Info("In Removing factory disk");
             string newBstkFileName = Path.Combine(newDir, vmName + ".bstk");
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(newBstkFileName);
+            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newBstkFileName);
 
             List<HardDisk> lHardDisksNew = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < lHardDisksNew.Count; i++)
@@ -619,7 +619,7 @@ namespace BrilaLix.renviNo.Installer
                     }
 
                     Logger.Info("Old bstk file path : " + bstkFile);
-                    InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObejct(bstkFile);
+                    InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObject(bstkFile);
 
                     MachineEntry me = new MachineEntry();
                     me.Uuid = vBoxConfigOld.Machine.Uuid;
@@ -648,7 +648,7 @@ namespace BrilaLix.renviNo.Installer
                 sw.Close();
             }
         }
-        public InstallerUtils.VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+        public InstallerUtils.VirtualBox GetVirtualBoxSerialisedObject(string filePath)
         {
             try
             {

@@ -51,9 +51,9 @@ namespace BrilaLix.renviNo.InstallerUtils
                 string serviceKeyPath = Path.Combine(serviceKey, serviceName);
                 // OpenSubKey returns null for a missing service. The cast then throws, and the
                 // catch turns this into a null return.
-                using (RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
                 {
-                    return (string)regKesy.GetValue("ImagePath");
+                    return (string)regKey.GetValue("ImagePath");
                 }
             }
             catch (Exception e)
@@ -543,14 +543,14 @@ namespace BrilaLix.renviNo.InstallerUtils
                 string serviceKey = "system\\CurrentControlSet\\services";
                 string serviceKeyPath = Path.Combine(serviceKey, serviceName);
                 // A missing key means the service is fully gone, which returns false.
-                using (RegistryKey regKesy = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
+                using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(serviceKeyPath))
                 {
-                    if (regKesy != null)
+                    if (regKey != null)
                     {
                         // DeleteFlag is 1 when the service is marked for deletion and will only go
                         // away once it is released or the machine restarts. A missing value defaults
                         // to 0.
-                        int value = (int)regKesy.GetValue("DeleteFlag", 0);
+                        int value = (int)regKey.GetValue("DeleteFlag", 0);
                         if (value == 1)
                         {
                             Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);

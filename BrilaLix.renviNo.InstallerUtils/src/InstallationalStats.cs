@@ -277,16 +277,16 @@ namespace BrilaLix.renviNo.InstallerUtils
 
                 // This folder is the Manager source inside dataDir, which is a different path from
                 // managerDirPath, the destination inside the zip folder.
-                string managerDirPathh = Path.Combine(dataDir, "Manager");
-                if (Directory.Exists(managerDirPathh))
+                string dataManagerDirPath = Path.Combine(dataDir, "Manager");
+                if (Directory.Exists(dataManagerDirPath))
                 {
-                    string cmd = string.Format("/c dir \"{0}\" /s", managerDirPathh);
+                    string cmd = string.Format("/c dir \"{0}\" /s", dataManagerDirPath);
                     Utils.RunCmdNoLog("cmd", cmd, engineDataDirListPath, true);
 
                     try
                     {
                         Logger.Info("Copying manager directory path");
-                        Utils.CopyRecursive(managerDirPathh, managerDirPath);
+                        Utils.CopyRecursive(dataManagerDirPath, managerDirPath);
                     }
                     catch (Exception e)
                     {
@@ -296,16 +296,16 @@ namespace BrilaLix.renviNo.InstallerUtils
 
                 if (tag.Equals("error", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(oldDataDir) && Directory.Exists(oldDataDir))
                 {
-                    string oldManagerDirPathh = Path.Combine(oldDataDir, "Manager");
-                    if (Directory.Exists(oldManagerDirPathh))
+                    string oldDataManagerDirPath = Path.Combine(oldDataDir, "Manager");
+                    if (Directory.Exists(oldDataManagerDirPath))
                     {
-                        string cmd = string.Format("/c dir \"{0}\" /s", oldManagerDirPathh);
+                        string cmd = string.Format("/c dir \"{0}\" /s", oldDataManagerDirPath);
                         Utils.RunCmdNoLog("cmd", cmd, oldEngineDataDirListPath, true);
 
                         try
                         {
                             Logger.Info("Copying manager directory path");
-                            Utils.CopyRecursive(oldManagerDirPathh, oldManagerDirPath);
+                            Utils.CopyRecursive(oldDataManagerDirPath, oldManagerDirPath);
                         }
                         catch (Exception e)
                         {

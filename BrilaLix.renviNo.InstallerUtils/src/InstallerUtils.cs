@@ -45,7 +45,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             Logger.Info("Screen {0}x{1}, resolution {2}x{3}", width, height, resolutionWidth, resolutionHeight);
         }
 
-        public static bool CreateShorcut(string targetPath, string shortcutFile, string iconLocation)
+        public static bool CreateShortcut(string targetPath, string shortcutFile, string iconLocation)
         {
             Logger.Info("Creating shortcut {0} to {1}", shortcutFile, targetPath);
             try
@@ -73,7 +73,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             try
             {
                 string shortcutFile = Path.Combine(GetFolderPath(CSIDL_COMMON_DESKTOPDIRECTORY), desktopShortcut);
-                string startMenuDir = Path.Combine(GetFolderPath(CSIDL_COMMON_STARTMENU), "Programs", Strings.EMUALTOR_NAME);
+                string startMenuDir = Path.Combine(GetFolderPath(CSIDL_COMMON_STARTMENU), "Programs", Strings.EMULATOR_NAME);
                 Logger.Info("Creating start menu shortcut of {0} in {1}", shortcutFile, startMenuDir);
                 Directory.CreateDirectory(startMenuDir);
                 System.IO.File.Copy(shortcutFile, Path.Combine(startMenuDir, Path.GetFileName(shortcutFile)), true);
@@ -111,8 +111,8 @@ namespace BrilaLix.renviNo.InstallerUtils
         public static void QuitBrilalixHard()
         {
             Logger.Info("QuitBrilalixHard start");
-            string[] names = new string[] { "BrilaLix", Strings.EMUALTOR_NAME + "HD-Player", Strings.EMUALTOR_NAME + "HD-Agent",
-                Strings.EMUALTOR_NAME + "HD-RunApp", Strings.EMUALTOR_NAME + "HD-ApkHandler" };
+            string[] names = new string[] { "BrilaLix", Strings.EMULATOR_NAME + "HD-Player", Strings.EMULATOR_NAME + "HD-Agent",
+                Strings.EMULATOR_NAME + "HD-RunApp", Strings.EMULATOR_NAME + "HD-ApkHandler" };
             foreach (string name in names)
             {
                 KillProcesses(name);
@@ -122,7 +122,7 @@ namespace BrilaLix.renviNo.InstallerUtils
 
         public static void KillComServer()
         {
-            KillProcesses(Strings.EMUALTOR_NAME + "BstkSVC");
+            KillProcesses(Strings.EMULATOR_NAME + "BstkSVC");
         }
 
         private static void KillProcesses(string name)
@@ -150,7 +150,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             Logger.Info("Adding messaging support");
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + Strings.EMUALTOR_NAME))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Notifications\Settings\" + Strings.EMULATOR_NAME))
                 {
                     key.SetValue("Enabled", 1);
                 }
@@ -271,14 +271,14 @@ namespace BrilaLix.renviNo.InstallerUtils
             try
             {
                 string installDir = RegistryManager.Instance.InstallDir;
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKeyPath + @"\" + Strings.EMUALTOR_NAME))
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKeyPath + @"\" + Strings.EMULATOR_NAME))
                 {
-                    key.SetValue("DisplayName", Strings.EMUALTOR_NAME);
+                    key.SetValue("DisplayName", Strings.EMULATOR_NAME);
                     key.SetValue("DisplayVersion", ClientVersion.VERSION);
-                    key.SetValue("Publisher", Strings.EMUALTOR_NAME);
+                    key.SetValue("Publisher", Strings.EMULATOR_NAME);
                     key.SetValue("InstallLocation", installDir);
                     key.SetValue("DisplayIcon", Path.Combine(installDir, "ProductLogo.ico"));
-                    key.SetValue("UninstallString", "\"" + Path.Combine(installDir, Strings.EMUALTOR_NAME + "HD-Uninstaller.exe") + "\"");
+                    key.SetValue("UninstallString", "\"" + Path.Combine(installDir, Strings.EMULATOR_NAME + "HD-Uninstaller.exe") + "\"");
                     key.SetValue("NoModify", 1);
                     key.SetValue("NoRepair", 1);
                 }
@@ -294,7 +294,7 @@ namespace BrilaLix.renviNo.InstallerUtils
         public static void DeleteControlPanelRegistry()
         {
             Logger.Info("Deleting control panel registry");
-            Registry.LocalMachine.DeleteSubKeyTree(UninstallKeyPath + @"\" + Strings.EMUALTOR_NAME, false);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKeyPath + @"\" + Strings.EMULATOR_NAME, false);
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                     {
                         string displayName = key.GetValue("DisplayName", "") as string;
                         isProductMsi = Convert.ToInt32(key.GetValue("WindowsInstaller", 0)) == 1
-                            && displayName != null && displayName.StartsWith(Strings.EMUALTOR_NAME);
+                            && displayName != null && displayName.StartsWith(Strings.EMULATOR_NAME);
                     }
                     if (isProductMsi)
                     {
@@ -434,8 +434,8 @@ namespace BrilaLix.renviNo.InstallerUtils
         {
             try
             {
-                ServiceManager.Install(Strings.BstLogRotatorServiceName, Strings.EMUALTOR_NAME + " Log Rotator Service",
-                    Path.Combine(installDir, Strings.EMUALTOR_NAME + "HD-LogRotatorService.exe"));
+                ServiceManager.Install(Strings.BstLogRotatorServiceName, Strings.EMULATOR_NAME + " Log Rotator Service",
+                    Path.Combine(installDir, Strings.EMULATOR_NAME + "HD-LogRotatorService.exe"));
                 return true;
             }
             catch (Exception ex)
