@@ -59,7 +59,7 @@ namespace BrilaLix.renviNo.Installer
                 RegistryManager.Instance.UserDefinedDir = userDefinedDir;
                 RegistryManager.Instance.LogDir = logsDir;
                 RegistryManager.Instance.InstallPlatform = "Desktop";
-                RegistryManager.Instance.Version = (ClientVersion.VERSION);
+                RegistryManager.Instance.Version = ClientVersion.VERSION;
                 RegistryManager.Instance.VersionMajor = int.Parse(versionFields[0]);
                 RegistryManager.Instance.VersionMinor = int.Parse(versionFields[1]);
                 RegistryManager.Instance.VersionPatch = int.Parse(versionFields[2]);

@@ -133,8 +133,7 @@ namespace BrilaLix.renviNo.Installer
                     // Blocks until the helper exits; its exit code is only logged and never fails the
                     // install.
                     p.WaitForExit();
-                    int exitCode = p.ExitCode;
-                    Logger.Info("exit code : " + exitCode);
+                    Logger.Info("exit code : " + p.ExitCode);
                 }
             }
             catch (Exception ex)
@@ -269,7 +268,7 @@ namespace BrilaLix.renviNo.Installer
 
                 else if (fileName.Contains("BstkSVC.exe"))
                 {
-                    fileName = Common.Strings.EMULATOR_NAME + "BstkSVC.exe";
+                    fileName = Strings.EMULATOR_NAME + "BstkSVC.exe";
                 }
 
                 try

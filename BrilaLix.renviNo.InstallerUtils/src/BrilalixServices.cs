@@ -350,7 +350,7 @@ namespace BrilaLix.renviNo.InstallerUtils
             {
                 Logger.Error($"No File : {driverPath}");
                 Logger.Info("Ignoring this case as will switch to hd build");
-                return -43;
+                return (int)InstallerCodes.DriverFileMissing;
             }
 
             Logger.Info("the driver name is {0} and driverDisplayName is {1}", driverPath, driverDisplayName);
@@ -363,7 +363,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 if (!InstallDriver(driverName, driverPath, driverDisplayName))
                 {
                     Logger.Info("Failed to install plus driver");
-                    return -6;
+                    return (int)InstallerCodes.DriverInstallFailed;
                 }
             }
             Logger.Info("Successfully Installed Driver");
@@ -376,14 +376,14 @@ namespace BrilaLix.renviNo.InstallerUtils
                 if (!InstallVirtualBoxConfig(dataDir))
                 {
                     Logger.Info("Throwing error cannot create bstkglobal from in file");
-                    return -41;
+                    return (int)InstallerCodes.VirtualBoxConfigCreationFailed;
                 }
             }
             Logger.Info("Installing VMConfig");
             if (!InstallVmConfig(installDir, dataDir))
             {
                 Logger.Info("Throwing error cannot create android.bstk from in file");
-                return -42;
+                return (int)InstallerCodes.VmConfigCreationFailed;
             }
             return 0;
         }
@@ -520,16 +520,16 @@ namespace BrilaLix.renviNo.InstallerUtils
         public static int CheckForBrilaLixServicesMarkForDeletion()
         {
             Logger.Info("CheckForBrilaLixServicesMarkForDeletion start");
-            // The driver is checked first, and either pending deletion gives the same code, -30.
-            // Installing over a service that is marked for deletion would fail, so callers can
-            // stop early.
+            // The driver is checked first, and either pending deletion gives the same code,
+            // ServiceMarkedForDeletion. Installing over a service that is marked for deletion would
+            // fail, so callers can stop early.
             if (CheckIfServiceHasBeenMarkedForDeletion(Strings.BstHDPlusDrvName))
             {
-                return -30;
+                return (int)InstallerCodes.ServiceMarkedForDeletion;
             }
             if (CheckIfServiceHasBeenMarkedForDeletion(Strings.BstLogRotatorServiceName))
             {
-                return -30;
+                return (int)InstallerCodes.ServiceMarkedForDeletion;
             }
             Logger.Info("CheckForBrilaLixServicesMarkForDeletion end");
             return 0;
