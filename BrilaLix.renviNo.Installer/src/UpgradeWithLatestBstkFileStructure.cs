@@ -319,48 +319,48 @@ namespace BrilaLix.renviNo.Installer
 
         private void RemoveAllMediaRegistryEntryFromAllVm(string newDataDir, string vm)
         {
-            string newAndroidBstkFile2 = Path.Combine(newDataDir, Path.Combine(vm, vm + ".bstk"));
-            string newAndroidBstkFile = Path.Combine(newDataDir, Path.Combine("Android", "Android.bstk"));
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newAndroidBstkFile);
-            InstallerUtils.VirtualBox vBoxConfigNew2 = GetVirtualBoxSerialisedObject(newAndroidBstkFile2);
-            List<HardDisk> lHardDisksNew = vBoxConfigNew2.Machine.MediaRegistry.HardDisks.HardDisk;
+            string instanceBstkFile = Path.Combine(newDataDir, Path.Combine(vm, vm + ".bstk"));
+            string defaultVmBstkFile = Path.Combine(newDataDir, Path.Combine("Android", "Android.bstk"));
+            InstallerUtils.VirtualBox defaultVmConfig = GetVirtualBoxSerialisedObject(defaultVmBstkFile);
+            InstallerUtils.VirtualBox instanceConfig = GetVirtualBoxSerialisedObject(instanceBstkFile);
+            List<HardDisk> lInstanceHardDisks = instanceConfig.Machine.MediaRegistry.HardDisks.HardDisk;
             // The instance's own media registry is emptied. Its disk attachments below are taken
             // from the default VM's bstk.
-            lHardDisksNew.Clear();
+            lInstanceHardDisks.Clear();
 
-            List<StorageController> lStorageControllersOld = vBoxConfigNew.Machine.StorageControllers.StorageController;
-            List<StorageController> lStorageControllersNew = vBoxConfigNew2.Machine.StorageControllers.StorageController;
-            List<AttachedDevice> lAttachedDevicesOld = lStorageControllersOld[0].AttachedDevice;
+            List<StorageController> lDefaultVmStorageControllers = defaultVmConfig.Machine.StorageControllers.StorageController;
+            List<StorageController> lInstanceStorageControllers = instanceConfig.Machine.StorageControllers.StorageController;
+            List<AttachedDevice> lDefaultVmAttachedDevices = lDefaultVmStorageControllers[0].AttachedDevice;
 
-            List<AttachedDevice> lAttachedDevicesNew1 = lStorageControllersNew[0].AttachedDevice;
+            List<AttachedDevice> lInstanceController0Devices = lInstanceStorageControllers[0].AttachedDevice;
             // Device 0 of controller 0 in the instance is replaced by the default VM's first
             // device on that controller.
-            lAttachedDevicesNew1.RemoveAt(0);
-            lAttachedDevicesNew1.Add(lAttachedDevicesOld[0]);
+            lInstanceController0Devices.RemoveAt(0);
+            lInstanceController0Devices.Add(lDefaultVmAttachedDevices[0]);
 
-            lAttachedDevicesOld = lStorageControllersOld[1].AttachedDevice;
-            List<AttachedDevice> lAttachedDevicesNew = lStorageControllersNew[1].AttachedDevice;
+            lDefaultVmAttachedDevices = lDefaultVmStorageControllers[1].AttachedDevice;
+            List<AttachedDevice> lInstanceController1Devices = lInstanceStorageControllers[1].AttachedDevice;
 
-            for (int i = 0; i < lAttachedDevicesOld.Count; i++)
+            for (int i = 0; i < lDefaultVmAttachedDevices.Count; i++)
             {
-                if (lAttachedDevicesOld[i].Port.Equals("0") || lAttachedDevicesOld[i].Port.Equals("3"))
+                if (lDefaultVmAttachedDevices[i].Port.Equals("0") || lDefaultVmAttachedDevices[i].Port.Equals("3"))
                 {
-                    for (int j = 0; j < lAttachedDevicesNew.Count; j++)
+                    for (int j = 0; j < lInstanceController1Devices.Count; j++)
                     {
-                        if (lAttachedDevicesNew[j].Port.Equals("0") || lAttachedDevicesNew[j].Port.Equals("3"))
+                        if (lInstanceController1Devices[j].Port.Equals("0") || lInstanceController1Devices[j].Port.Equals("3"))
                         {
                             // Only a port that matches the same port in the default VM is
                             // replaced, so port 0 maps to port 0 and port 3 to port 3.
-                            if (lAttachedDevicesOld[i].Port == lAttachedDevicesNew[j].Port)
+                            if (lDefaultVmAttachedDevices[i].Port == lInstanceController1Devices[j].Port)
                             {
-                                lAttachedDevicesNew.RemoveAt(j);
-                                lAttachedDevicesNew.Add(lAttachedDevicesOld[i]);
+                                lInstanceController1Devices.RemoveAt(j);
+                                lInstanceController1Devices.Add(lDefaultVmAttachedDevices[i]);
                             }
                         }
                     }
                 }
             }
-            WriteStreamToFile(newAndroidBstkFile2, vBoxConfigNew2);
+            WriteStreamToFile(instanceBstkFile, instanceConfig);
         }
 
         public int MakingNewBstkTreeStructure(string newDir, string vmName)
@@ -691,9 +691,9 @@ namespace BrilaLix.renviNo.Installer
 
             // The XML is built in memory before the target is deleted, so a serializer error
             // leaves the existing file untouched.
-            var streamWriter = new StringWriter();
-            var xmlWriter = new XmlSerializer(vBoxConfigNew.GetType());
-            xmlWriter.Serialize(streamWriter, vBoxConfigNew);
+            var stringWriter = new StringWriter();
+            var serializer = new XmlSerializer(vBoxConfigNew.GetType());
+            serializer.Serialize(stringWriter, vBoxConfigNew);
 
             if (File.Exists(newAndroidBstkFile))
             {
@@ -702,16 +702,16 @@ namespace BrilaLix.renviNo.Installer
 
             using (StreamWriter sw = new StreamWriter(newAndroidBstkFile, false, Encoding.Unicode))
             {
-                sw.Write(streamWriter.ToString());
+                sw.Write(stringWriter.ToString());
                 sw.Flush();
             }
         }
         private void WriteToVMManagerFile(string newBstkGlobalFile, VirtualBox vmManagerXmlConfig)
         {
 
-            var streamWriter = new StringWriter();
-            var xmlWriter = new XmlSerializer(vmManagerXmlConfig.GetType());
-            xmlWriter.Serialize(streamWriter, vmManagerXmlConfig);
+            var stringWriter = new StringWriter();
+            var serializer = new XmlSerializer(vmManagerXmlConfig.GetType());
+            serializer.Serialize(stringWriter, vmManagerXmlConfig);
 
             if (File.Exists(newBstkGlobalFile))
             {
@@ -720,7 +720,7 @@ namespace BrilaLix.renviNo.Installer
 
             using (StreamWriter sw = new StreamWriter(newBstkGlobalFile, false, Encoding.Unicode))
             {
-                sw.Write(streamWriter.ToString());
+                sw.Write(stringWriter.ToString());
                 sw.Flush();
             }
         }

@@ -403,30 +403,30 @@ namespace BrilaLix.renviNo.InstallerUtils
         /// <summary>
         /// Temporarily changes the process-wide current directory, because HD-zip is given relative
         /// names. Other threads see this change while it lasts. The finally block restores the
-        /// directory, then deletes zipFilePath, the folder that was archived, whether or not
+        /// directory, then deletes zipDir, the folder that was archived, whether or not
         /// zipping succeeded.
         /// </summary>
-        private static void CreateZip(string currentDir, string zipFilePath, string zipFullName)
+        private static void CreateZip(string binDir, string zipDir, string zipPath)
         {
             Logger.Info("Creating zip start");
             String curdir = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = zipFilePath;
+            Environment.CurrentDirectory = zipDir;
             Logger.Info("current dir : " + Environment.CurrentDirectory);
-            Logger.Info("zip file path : " + zipFilePath);
-            Logger.Info("zip file name : " + zipFullName);
+            Logger.Info("zip file path : " + zipDir);
+            Logger.Info("zip file name : " + zipPath);
             try
             {
-                string hdZip = Path.Combine(currentDir, "HD-zip.exe");
+                string hdZip = Path.Combine(binDir, "HD-zip.exe");
                 Utils.RunCmd(hdZip, "-r archive.zip *");
-                if (File.Exists(zipFullName))
+                if (File.Exists(zipPath))
                 {
-                    File.Delete(zipFullName);
+                    File.Delete(zipPath);
                 }
                 // This moves the archive.zip that HD-zip created in the current directory to its
                 // final name. An existing file is deleted first because File.Move does not
                 // overwrite.
-                File.Move("archive.zip", zipFullName);
-                File.SetAttributes(zipFullName, FileAttributes.Normal);
+                File.Move("archive.zip", zipPath);
+                File.SetAttributes(zipPath, FileAttributes.Normal);
             }
             catch (Exception e)
             {
@@ -437,7 +437,7 @@ namespace BrilaLix.renviNo.InstallerUtils
                 Environment.CurrentDirectory = curdir;
                 try
                 {
-                    Directory.Delete(zipFilePath, true);
+                    Directory.Delete(zipDir, true);
                 }
                 catch
                 { }
