@@ -4,8 +4,8 @@ using System.IO;
 namespace BrilaLix.renviNo.Common
 {
     /// <summary>
-    /// Writes timestamped lines to the one installer log file. The start hands LogFilePath on to
-    /// InstallerProperties.LogFilePath. A lock keeps lines from several threads whole.
+    /// Writes timestamped lines to the one installer log file. Program.Main hands LogFilePath on
+    /// to InstallerProperties.LogFilePath. A lock keeps lines from several threads whole.
     /// </summary>
     public static class Logger
     {

@@ -6,9 +6,10 @@ using Xunit;
 namespace BrilaLix.renviNo.Tests
 {
     /// <summary>
-    /// The installer's jobs, each through the built exe as a user starts it.
+    /// Fresh install, refused install, upgrade and rollback, each through the built exe as a user
+    /// starts it.
     /// </summary>
-    public class JobTests
+    public class InstallerRunTests
     {
         const string BaseKey = @"Software\BrilaLix";
         const string DriverKey = @"SYSTEM\CurrentControlSet\Services\BrilaLixDrv";
